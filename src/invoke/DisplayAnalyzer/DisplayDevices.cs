@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Security.Policy;
 using System.Security;
 using Intel.SUR.Common;
+using Intel.SUR.Common.AnalyzerHelper;
 
 namespace DisplayAnalyzer
 {

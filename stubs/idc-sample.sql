@@ -1,0 +1,48 @@
+-- Stand-in for one short session of the data collector, for stubs/idc-schema.sql. On AC power the
+-- internal panel alone (INTERNAL), on battery from 09:30, an external Dell monitor on HDMI extending
+-- the desktop from 10:00, the session closed at 10:30. Topology events have PRIVATE_DATA 0, the
+-- displays 1 and 2.
+INSERT INTO INPUTS VALUES
+  (1, 1, 'ACPI-BATTERY:::AC_DC::'),
+  (2, 1, 'OS:DISPLAY::DISPLAY_TOPOLOGY::'),
+  (3, 1, 'OS:DISPLAY::DISPLAY_TARGET_ID::'),
+  (4, 1, 'OS:DISPLAY::DISPLAY_ADAPTER_ID::'),
+  (5, 1, 'OS:DISPLAY::DISPLAY_TARGET_AVAILABLE::'),
+  (6, 1, 'OS:DISPLAY::DISPLAY_TARGET_ACTIVE::'),
+  (7, 1, 'OS:DISPLAY::DISPLAY_RESOLUTION_WIDTH_PIXELS::'),
+  (8, 1, 'OS:DISPLAY::DISPLAY_RESOLUTION_HEIGHT_PIXELS::'),
+  (9, 1, 'OS:DISPLAY::DISPLAY_REFRESH_RATE_NUMERATOR::'),
+  (10, 1, 'OS:DISPLAY::DISPLAY_REFRESH_RATE_DENOMINATOR::'),
+  (11, 1, 'OS:DISPLAY::DISPLAY_TARGET_VIDEO_OUTPUT_TECHNOLOGY::'),
+  (12, 1, 'OS:DISPLAY::DISPLAY_FRIENDLY_NAME::'),
+  (13, 1, 'OS:DISPLAY::DISPLAY_GDI_NAME::');
+
+INSERT INTO COUNTERS_ULL_TIME_DATA VALUES
+  (1, 1, '2026-01-05 09:00:00', 0, 1),
+  (2, 1, '2026-01-05 09:00:00', 0, 1),
+  (3, 1, '2026-01-05 09:00:00', 1, 256), (4, 1, '2026-01-05 09:00:00', 1, 32768),
+  (5, 1, '2026-01-05 09:00:00', 1, 1), (6, 1, '2026-01-05 09:00:00', 1, 1),
+  (7, 1, '2026-01-05 09:00:00', 1, 1920), (8, 1, '2026-01-05 09:00:00', 1, 1080),
+  (9, 1, '2026-01-05 09:00:00', 1, 60000), (10, 1, '2026-01-05 09:00:00', 1, 1000),
+  (1, 1, '2026-01-05 09:30:00', 0, 0),
+  (2, 1, '2026-01-05 10:00:00', 0, 4),
+  (3, 1, '2026-01-05 10:00:00', 1, 256), (4, 1, '2026-01-05 10:00:00', 1, 32768),
+  (5, 1, '2026-01-05 10:00:00', 1, 1), (6, 1, '2026-01-05 10:00:00', 1, 1),
+  (7, 1, '2026-01-05 10:00:00', 1, 1920), (8, 1, '2026-01-05 10:00:00', 1, 1080),
+  (9, 1, '2026-01-05 10:00:00', 1, 60000), (10, 1, '2026-01-05 10:00:00', 1, 1000),
+  (3, 1, '2026-01-05 10:00:00', 2, 514), (4, 1, '2026-01-05 10:00:00', 2, 32768),
+  (5, 1, '2026-01-05 10:00:00', 2, 1), (6, 1, '2026-01-05 10:00:00', 2, 1),
+  (7, 1, '2026-01-05 10:00:00', 2, 2560), (8, 1, '2026-01-05 10:00:00', 2, 1440),
+  (9, 1, '2026-01-05 10:00:00', 2, 5995), (10, 1, '2026-01-05 10:00:00', 2, 100);
+
+INSERT INTO COUNTERS_STRING_TIME_DATA VALUES
+  (13, 1, '2026-01-05 09:00:00', 0, '\\.\DISPLAY1'),
+  (11, 1, '2026-01-05 09:00:00', 1, 'INTERNAL'), (12, 1, '2026-01-05 09:00:00', 1, 'LG Display'),
+  (13, 1, '2026-01-05 09:00:00', 1, '\\.\DISPLAY1'),
+  (13, 1, '2026-01-05 10:00:00', 0, '\\.\DISPLAY1'),
+  (11, 1, '2026-01-05 10:00:00', 1, 'INTERNAL'), (12, 1, '2026-01-05 10:00:00', 1, 'LG Display'),
+  (13, 1, '2026-01-05 10:00:00', 1, '\\.\DISPLAY1'),
+  (11, 1, '2026-01-05 10:00:00', 2, 'HDMI'), (12, 1, '2026-01-05 10:00:00', 2, 'DELL U2720Q'),
+  (13, 1, '2026-01-05 10:00:00', 2, '\\.\DISPLAY2');
+
+INSERT INTO DB_META_DATA VALUES (1, 'CLOSE_TIME_LOCAL', '2026-01-05 10:30:00');
