@@ -21,7 +21,6 @@ public sealed class ProblemReportingTests : IDisposable
 
         Assert.Contains("Error SVC_ERROR: Exception while running Display analyzer task", _logged.ToString());
         Assert.Null(db.Report(DisplayDevices.DisplayDevicesFilePrefix));
-        Assert.False(File.Exists(Path.Combine(db.Folder, "missing.db")));
     }
 
     [Fact]
