@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Intel.SUR.Common;
-using Intel.SUR;
-using Intel.SUR.Common.FileManifestHelper;
 
 using AnalyzerTask;
 

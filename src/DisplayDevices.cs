@@ -2,12 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using Intel.VPG.Common.PSR;
-using Intel.SUR.Instrumentation;
-using Microsoft.Win32;
-using System.Security.Cryptography;
-using System.Security.Policy;
-using System.Security;
 using Intel.SUR.Common;
 using Intel.SUR.Common.AnalyzerHelper;
 

@@ -2,10 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 
-using System.Data.SqlClient;
-using Microsoft.Win32;
-
-using Intel.SUR.Common;
 using Intel.SUR.Common.AnalyzerHelper;
 
 namespace DisplayAnalyzer

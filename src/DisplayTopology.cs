@@ -1,17 +1,9 @@
 using System;
 using System.Linq;
 
-using Microsoft.Win32;
-
 using System.Data;
-using System.Data.SqlClient;
 
-using Intel.SUR.Common;
-using Intel.SUR;
 using Intel.SUR.Common.AnalyzerHelper;
-using Intel.SUR.Common.FileManifestHelper;
-
-using AnalyzerTask;
 
 namespace DisplayAnalyzer
 {

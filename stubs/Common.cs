@@ -1,6 +1,5 @@
-// Stand-in for the report framework's common library (Intel.SUR.Common): its logger's codes, its
-// query engine on the collector's SQLite database, and the namespaces that src/ imports and uses
-// nothing from. Only what src/ calls, written from its calls.
+// Stand-in for the report framework's common library (Intel.SUR.Common): its logger's codes and its
+// query engine on the collector's SQLite database. Only what src/ calls, written from its calls.
 using System;
 using System.Data;
 using System.Globalization;
@@ -79,7 +78,3 @@ namespace Intel.SUR.Common
         }
     }
 }
-
-namespace Intel.SUR.Common.FileManifestHelper { }
-namespace Intel.SUR.Instrumentation { }
-namespace Intel.VPG.Common.PSR { }
