@@ -191,7 +191,7 @@ namespace DisplayAnalyzer
                 return;
             }
 
-            if ((_currentTopology == 8) || (_currentTopology == 1))
+            if ((_currentTopology == DisplayTopology.DisplayconfigTopologyExternal) || (_currentTopology == DisplayTopology.DisplayconfigTopologyInternal))
             {
                 if (_currentTopologyList.Count == 0)
                 {
@@ -203,11 +203,11 @@ namespace DisplayAnalyzer
                     temp.DisplayId[0] = displayid;
                     temp.DisplayIndexInList[0] = indexindisplaylist;
                     temp.NumDisplays++;
-                    if ((targetidfull & 0x100000) != 0)
+                    if ((targetidfull & (int)Constants.MaskCollageDisplay) != 0)
                     {
                         temp.NumCollageDisplays = 1;
                     }
-                    if ((targetidfull & 0x400000) != 0)
+                    if ((targetidfull & (int)Constants.MaskTiledDisplay) != 0)
                     {
                         temp.NumTiledDisplays = 1;
                     }
@@ -221,11 +221,11 @@ namespace DisplayAnalyzer
                         _currentTopologyList[0].DisplayId[_currentTopologyList[0].NumDisplays] = displayid;
                         _currentTopologyList[0].DisplayIndexInList[_currentTopologyList[0].NumDisplays] = indexindisplaylist;
                         _currentTopologyList[0].NumDisplays++;
-                        if ((targetidfull & 0x100000) != 0)
+                        if ((targetidfull & (int)Constants.MaskCollageDisplay) != 0)
                         {
                             _currentTopologyList[0].NumCollageDisplays++;
                         }
-                        if ((targetidfull & 0x400000) != 0)
+                        if ((targetidfull & (int)Constants.MaskTiledDisplay) != 0)
                         {
                             _currentTopologyList[0].NumTiledDisplays++;
                         }
@@ -245,13 +245,13 @@ namespace DisplayAnalyzer
                         _currentTopologyList[inLocalTopologyList].NumDisplays++;
                         if (_currentTopologyList[inLocalTopologyList].NumDisplays > 1)
                         {
-                            _currentTopologyList[inLocalTopologyList].Topology = 2;
+                            _currentTopologyList[inLocalTopologyList].Topology = DisplayTopology.DisplayconfigTopologyClone;
                         }
-                        if ((targetidfull & 0x100000) != 0)
+                        if ((targetidfull & (int)Constants.MaskCollageDisplay) != 0)
                         {
                             _currentTopologyList[inLocalTopologyList].NumCollageDisplays++;
                         }
-                        if ((targetidfull & 0x400000) != 0)
+                        if ((targetidfull & (int)Constants.MaskTiledDisplay) != 0)
                         {
                             _currentTopologyList[inLocalTopologyList].NumTiledDisplays++;
                         }
@@ -262,16 +262,16 @@ namespace DisplayAnalyzer
                     TopologyRow temp = new TopologyRow();
                     temp.Ts = _currentTopologyTs;
                     temp.LastUpdateTs = _currentTopologyTs;
-                    temp.Topology = 4;
+                    temp.Topology = DisplayTopology.DisplayconfigTopologyExtend;
                     temp.GdiName = new string(_displayList[indexindisplaylist].GdiName.ToArray());
                     temp.DisplayId[0] = displayid;
                     temp.DisplayIndexInList[0] = indexindisplaylist;
                     temp.NumDisplays = 1;
-                    if ((targetidfull & 0x100000) != 0)
+                    if ((targetidfull & (int)Constants.MaskCollageDisplay) != 0)
                     {
                         temp.NumCollageDisplays = 1;
                     }
-                    if ((targetidfull & 0x400000) != 0)
+                    if ((targetidfull & (int)Constants.MaskTiledDisplay) != 0)
                     {
                         temp.NumTiledDisplays = 1;
                     }
@@ -491,13 +491,13 @@ namespace DisplayAnalyzer
                 DataTable DevicesDataTable = dbEngine.RetrieveTableData(Sqlcmd);
                 if (DevicesDataTable == null || !DevicesDataTable.IsInitialized)
                 {
-                    task.LogAtlMessage(SvcLogger.LogLevel.Error, SvcLogger.AtlErrorCodes.INSTRUMENTATION_VALIDATION_ERROR, "AudioDevices: Failed to retrieve data", "DisplayAnalyzerTask");
+                    task.LogAtlMessage(SvcLogger.LogLevel.Error, SvcLogger.AtlErrorCodes.INSTRUMENTATION_VALIDATION_ERROR, "AudioDevices: Failed to retrieve data", DisplayAnalyzerTask.ID);
                     return;
                 }
 
                 if (DevicesDataTable.Rows.Count <= 0)
                 {
-                    task.LogAtlMessage(SvcLogger.LogLevel.Warning, SvcLogger.AtlErrorCodes.SVC_ERROR, "AudioDevices: No output data", "DisplayAnalyzerTask");
+                    task.LogAtlMessage(SvcLogger.LogLevel.Warning, SvcLogger.AtlErrorCodes.SVC_ERROR, "AudioDevices: No output data", DisplayAnalyzerTask.ID);
                     return;
                 }
 
@@ -614,12 +614,12 @@ namespace DisplayAnalyzer
                 }
                 if (_displayList.Count == 0)
                 {
-                    task.LogAtlMessage(SvcLogger.LogLevel.Warning, SvcLogger.AtlErrorCodes.SVC_ERROR, "DisplayDevices: No output data", "DisplayAnalyzerTask");
+                    task.LogAtlMessage(SvcLogger.LogLevel.Warning, SvcLogger.AtlErrorCodes.SVC_ERROR, "DisplayDevices: No output data", DisplayAnalyzerTask.ID);
                     return;
                 }
                 if (_topologyList.Count == 0)
                 {
-                    task.LogAtlMessage(SvcLogger.LogLevel.Warning, SvcLogger.AtlErrorCodes.SVC_ERROR, "DisplayTopology: No output data", "DisplayAnalyzerTask");
+                    task.LogAtlMessage(SvcLogger.LogLevel.Warning, SvcLogger.AtlErrorCodes.SVC_ERROR, "DisplayTopology: No output data", DisplayAnalyzerTask.ID);
                     return;
                 }
 
@@ -634,11 +634,11 @@ namespace DisplayAnalyzer
                         continue;
                     }
                     var newRow = displayTable.NewRow();
-                    newRow[0] = item.Ts.ToString("yyyy-MM-dd HH:mm:ss"); ;
+                    newRow[0] = item.Ts.ToString(DisplayAnalyzerTask.DATETIME_FORMAT_ATL); ;
                     newRow[1] = item.DisplayIdx;
                     newRow[2] = item.AdapterId;
                     newRow[3] = item.Port;
-                    newRow[4] = (item.TargetId & 0xF00) >> 8;
+                    newRow[4] = (item.TargetId & (int)Constants.MaskSinkIndex) >> 8;
                     newRow[5] = item.VideoOutTechnology;
                     newRow[6] = item.VendorName;
                     newRow[7] = item.TargetStatus;
@@ -651,7 +651,7 @@ namespace DisplayAnalyzer
                 }
                 if (displayTable.Rows.Count == 0)
                 {
-                    task.LogAtlMessage(SvcLogger.LogLevel.Warning, SvcLogger.AtlErrorCodes.SVC_ERROR, "DisplayDevices: Battery AC/DC mode unknown", "DisplayAnalyzerTask");
+                    task.LogAtlMessage(SvcLogger.LogLevel.Warning, SvcLogger.AtlErrorCodes.SVC_ERROR, "DisplayDevices: Battery AC/DC mode unknown", DisplayAnalyzerTask.ID);
                     return;
                 }
                 LogQueryResultsConfig logConfig = new LogQueryResultsConfig();
@@ -670,19 +670,19 @@ namespace DisplayAnalyzer
                         continue;
                     }
                     var newRow = topologyTable.NewRow();
-                    newRow[0] = item.Ts.ToString("yyyy-MM-dd HH:mm:ss"); ;
+                    newRow[0] = item.Ts.ToString(DisplayAnalyzerTask.DATETIME_FORMAT_ATL); ;
                     switch (item.Topology)
                     {
-                        case 1:
+                        case DisplayTopology.DisplayconfigTopologyInternal:
                             newRow[1] = "INTERNAL";
                             break;
-                        case 8:
+                        case DisplayTopology.DisplayconfigTopologyExternal:
                             newRow[1] = "EXTERNAL";
                             break;
-                        case 4:
+                        case DisplayTopology.DisplayconfigTopologyExtend:
                             newRow[1] = "EXTEND";
                             break;
-                        case 2:
+                        case DisplayTopology.DisplayconfigTopologyClone:
                             newRow[1] = "CLONE";
                             break;
                         default:
@@ -692,7 +692,7 @@ namespace DisplayAnalyzer
                     newRow[2] = item.NumDisplays;
                     newRow[3] = item.NumCollageDisplays;
                     newRow[4] = item.NumTiledDisplays;
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; i < (int)Constants.MaxDisplays; i++)
                     {
                         newRow[5 + i] = item.DisplayId[i];
                     }
@@ -702,7 +702,7 @@ namespace DisplayAnalyzer
                 }
                 if (topologyTable.Rows.Count == 0)
                 {
-                    task.LogAtlMessage(SvcLogger.LogLevel.Warning, SvcLogger.AtlErrorCodes.SVC_ERROR, "DisplayTopology: Battery AC/DC mode unknown", "DisplayAnalyzerTask");
+                    task.LogAtlMessage(SvcLogger.LogLevel.Warning, SvcLogger.AtlErrorCodes.SVC_ERROR, "DisplayTopology: Battery AC/DC mode unknown", DisplayAnalyzerTask.ID);
                     return;
                 }
                 LogQueryResultsConfig logConfig1 = new LogQueryResultsConfig();
@@ -715,7 +715,7 @@ namespace DisplayAnalyzer
             {
                 //Log the exception raised while running the task
                 string taskInfo = "Exception while running Display analyzer task: ";
-                task.LogAtlMessage(SvcLogger.LogLevel.Error, SvcLogger.AtlErrorCodes.SVC_ERROR, (taskInfo + ex.Message), "DisplayAnalyzerTask");
+                task.LogAtlMessage(SvcLogger.LogLevel.Error, SvcLogger.AtlErrorCodes.SVC_ERROR, (taskInfo + ex.Message), DisplayAnalyzerTask.ID);
             }
             finally
             {

@@ -35,7 +35,7 @@ namespace DisplayAnalyzer
       this.AdapterId = adapterid;
       this.TargetId = targetid;
       
-      switch ((DDPortType)(this.TargetId & 0xF))
+      switch ((DDPortType)(this.TargetId & (int)Constants.MaskPortType))
       {
         case DDPortType.DIGITAL_PORT_A:
           this.Port = "PORT_A";

@@ -24,8 +24,8 @@ namespace DisplayAnalyzer
     public DateTime LastUpdateTs;
     public int Topology;
     public int NumDisplays;
-    public int[] DisplayId = new int[8];
-    public int[] DisplayIndexInList = new int[8];
+    public int[] DisplayId = new int[(int)Constants.MaxDisplays];
+    public int[] DisplayIndexInList = new int[(int)Constants.MaxDisplays];
     public string GdiName;
     public int NumCollageDisplays;
     public int NumTiledDisplays;
@@ -43,7 +43,7 @@ namespace DisplayAnalyzer
       this.NumDisplays = 0;
       this.NumCollageDisplays = 0;
       this.NumTiledDisplays = 0;
-      for (i = 0; i < 8; i++)
+      for (i = 0; i < (int)Constants.MaxDisplays; i++)
       {
         this.DisplayId[i] = -1;
       }
@@ -65,7 +65,7 @@ namespace DisplayAnalyzer
       this.NumCollageDisplays = currentTopology.NumCollageDisplays;
       this.NumTiledDisplays = currentTopology.NumTiledDisplays;
 
-      for (i = 0; i < 8; i++)
+      for (i = 0; i < (int)Constants.MaxDisplays; i++)
       {
         this.DisplayId[i] = currentTopology.DisplayId[i];
       }
