@@ -174,7 +174,7 @@ namespace DisplayAnalyzer
             index = idx.GetDisplayIndexInList();
             if (index != -1)
             {
-                _displayList[index].GdiName = new string(gdiname.ToArray());
+                _displayList[index].GdiName = gdiname;
             }
 
             return idx;
@@ -199,7 +199,7 @@ namespace DisplayAnalyzer
                     temp.Ts = _currentTopologyTs;
                     temp.LastUpdateTs = _currentTopologyTs;
                     temp.Topology = _currentTopology;
-                    temp.GdiName = new string(_displayList[indexindisplaylist].GdiName.ToArray());
+                    temp.GdiName = _displayList[indexindisplaylist].GdiName;
                     temp.DisplayId[0] = displayid;
                     temp.DisplayIndexInList[0] = indexindisplaylist;
                     temp.NumDisplays++;
@@ -263,7 +263,7 @@ namespace DisplayAnalyzer
                     temp.Ts = _currentTopologyTs;
                     temp.LastUpdateTs = _currentTopologyTs;
                     temp.Topology = DisplayTopology.DisplayconfigTopologyExtend;
-                    temp.GdiName = new string(_displayList[indexindisplaylist].GdiName.ToArray());
+                    temp.GdiName = _displayList[indexindisplaylist].GdiName;
                     temp.DisplayId[0] = displayid;
                     temp.DisplayIndexInList[0] = indexindisplaylist;
                     temp.NumDisplays = 1;
@@ -343,7 +343,7 @@ namespace DisplayAnalyzer
 
                 UpdateTopologyInTable(batteryMode);
                 _currentTopologyList.Clear();
-                _currentTopology =- 1;
+                _currentTopology = -1;
                 _currentTopologyTs = ts;
                 _currentTopology = topology;
 
@@ -501,8 +501,8 @@ namespace DisplayAnalyzer
                     return;
                 }
 
-                string DisplayDevicesHeader = DisplayDevicesFilePrefix;
-                string DisplayTopologyHeader = DisplayTopologyFilePrefix;
+                string DisplayDevicesHeader;
+                string DisplayTopologyHeader;
                 dbEngine.GetV8RowHeader(options.SystemGuid, out DisplayDevicesHeader, '\u0001');
                 dbEngine.GetV8RowHeader(options.SystemGuid, out DisplayTopologyHeader, '\u0001');
 
@@ -569,7 +569,7 @@ namespace DisplayAnalyzer
                     int rrnumerator = (row[13] != System.DBNull.Value) ? Convert.ToInt32(row[13]) : -1;
                     int rrdenominator = (row[14] != System.DBNull.Value) ? Convert.ToInt32(row[14]) : 1;
                     //Check battery state
-                    if (row[KeyVot].ToString().Equals(KeyStateEnd.ToString()))//if end state message is received
+                    if (row[KeyVot].ToString().Equals(KeyStateEnd))//if end state message is received
                     {
                         UpdateDurationForActiveEntries(batteryMode, measurementTimeStamp, 1,idleIntervalData,options.CollectorIdleAwarenessSetting);
                         UpdateTopologyInTable(batteryMode);
@@ -579,7 +579,7 @@ namespace DisplayAnalyzer
                         lastTimestamp = measurementTimeStamp;
                         AnyDataFound = 0;
                     }
-                    else if (row[KeyVot].ToString().Equals(KeyBatteryState.ToString()))
+                    else if (row[KeyVot].ToString().Equals(KeyBatteryState))
                     {
                         UpdateDurationForActiveEntries(batteryMode, measurementTimeStamp, 0, idleIntervalData, options.CollectorIdleAwarenessSetting);
                         if (topology == 0)
@@ -634,7 +634,7 @@ namespace DisplayAnalyzer
                         continue;
                     }
                     var newRow = displayTable.NewRow();
-                    newRow[0] = item.Ts.ToString(DisplayAnalyzerTask.DATETIME_FORMAT_ATL); ;
+                    newRow[0] = item.Ts.ToString(DisplayAnalyzerTask.DATETIME_FORMAT_ATL);
                     newRow[1] = item.DisplayIdx;
                     newRow[2] = item.AdapterId;
                     newRow[3] = item.Port;
@@ -670,7 +670,7 @@ namespace DisplayAnalyzer
                         continue;
                     }
                     var newRow = topologyTable.NewRow();
-                    newRow[0] = item.Ts.ToString(DisplayAnalyzerTask.DATETIME_FORMAT_ATL); ;
+                    newRow[0] = item.Ts.ToString(DisplayAnalyzerTask.DATETIME_FORMAT_ATL);
                     switch (item.Topology)
                     {
                         case DisplayTopology.DisplayconfigTopologyInternal:
@@ -714,8 +714,7 @@ namespace DisplayAnalyzer
             catch (Exception ex)
             {
                 //Log the exception raised while running the task
-                string taskInfo = "Exception while running Display analyzer task: ";
-                task.LogAtlMessage(SvcLogger.LogLevel.Error, SvcLogger.AtlErrorCodes.SVC_ERROR, (taskInfo + ex.Message), DisplayAnalyzerTask.ID);
+                task.LogAtlMessage(SvcLogger.LogLevel.Error, SvcLogger.AtlErrorCodes.SVC_ERROR, "Exception while running Display analyzer task: " + ex.Message, DisplayAnalyzerTask.ID);
             }
             finally
             {

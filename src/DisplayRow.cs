@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Linq;
 
 using Intel.SUR.Common.AnalyzerHelper;
 
@@ -78,8 +77,8 @@ namespace DisplayAnalyzer
           break;
       }
 
-      this.VideoOutTechnology = new string((videoouttech.ToArray()));
-      this.VendorName = new string((vendorname.ToArray()));
+      this.VideoOutTechnology = videoouttech;
+      this.VendorName = vendorname;
 
       this.TargetStatus = targetactive;
       if (targetactive == 1)
@@ -89,7 +88,7 @@ namespace DisplayAnalyzer
         this.RefreshRate = 0.0;
         if (rrden > 0)
         {
-          this.RefreshRate = Math.Round((double)rrnum / (double)rrden, 2);
+          this.RefreshRate = Math.Round((double)rrnum / rrden, 2);
         }
       }
       else
@@ -111,7 +110,7 @@ namespace DisplayAnalyzer
 
       if (rrden > 0)
       {
-        rr = Math.Round((double)rrnum / (double)rrden, 2);
+        rr = Math.Round((double)rrnum / rrden, 2);
       }
 
       if (this.DisplayIdx != displayindex)
