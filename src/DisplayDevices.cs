@@ -27,16 +27,16 @@ namespace DisplayAnalyzer
         {
             int DisplayId;
             int IndexInList;
-            public TypeDisplayIndex(int x, int y)
+            public TypeDisplayIndex(int displayId, int indexInList)
             {
-                DisplayId = x;
-                IndexInList = y;
+                DisplayId = displayId;
+                IndexInList = indexInList;
                 
             }
-            public void SetValues(int x, int y)
+            public void SetValues(int displayId, int indexInList)
             {
-                DisplayId = x;
-                IndexInList = y;
+                DisplayId = displayId;
+                IndexInList = indexInList;
             }
             public int GetDisplayId()
             {
@@ -654,11 +654,11 @@ namespace DisplayAnalyzer
                     task.LogAtlMessage(SvcLogger.LogLevel.Warning, SvcLogger.AtlErrorCodes.SVC_ERROR, "DisplayDevices: Battery AC/DC mode unknown", DisplayAnalyzerTask.ID);
                     return;
                 }
-                LogQueryResultsConfig logConfig = new LogQueryResultsConfig();
-                logConfig.Prefix = DisplayDevicesHeader;
-                logConfig.DirectoryPath = options.CollectorDataLocation;
-                logConfig.FilenamePrefix = DisplayDevicesFilePrefix;
-                dbEngine.logDataTableResults(logConfig, displayTable);
+                LogQueryResultsConfig displayLogConfig = new LogQueryResultsConfig();
+                displayLogConfig.Prefix = DisplayDevicesHeader;
+                displayLogConfig.DirectoryPath = options.CollectorDataLocation;
+                displayLogConfig.FilenamePrefix = DisplayDevicesFilePrefix;
+                dbEngine.logDataTableResults(displayLogConfig, displayTable);
 
                 //write into topology table
                 foreach (TopologyRow item in _topologyList)
@@ -705,11 +705,11 @@ namespace DisplayAnalyzer
                     task.LogAtlMessage(SvcLogger.LogLevel.Warning, SvcLogger.AtlErrorCodes.SVC_ERROR, "DisplayTopology: Battery AC/DC mode unknown", DisplayAnalyzerTask.ID);
                     return;
                 }
-                LogQueryResultsConfig logConfig1 = new LogQueryResultsConfig();
-                logConfig1.Prefix = DisplayTopologyHeader;
-                logConfig1.DirectoryPath = options.CollectorDataLocation;
-                logConfig1.FilenamePrefix = DisplayTopologyFilePrefix;
-                dbEngine.logDataTableResults(logConfig1, topologyTable);
+                LogQueryResultsConfig topologyLogConfig = new LogQueryResultsConfig();
+                topologyLogConfig.Prefix = DisplayTopologyHeader;
+                topologyLogConfig.DirectoryPath = options.CollectorDataLocation;
+                topologyLogConfig.FilenamePrefix = DisplayTopologyFilePrefix;
+                dbEngine.logDataTableResults(topologyLogConfig, topologyTable);
             }
             catch (Exception ex)
             {

@@ -80,7 +80,7 @@ namespace DisplayAnalyzer
     {
       bool bSameTopology = true;
 
-      int numDisplays = 0;
+      int i = 0;
 
       if (this.Topology != currentTopology.Topology)
       {
@@ -102,9 +102,9 @@ namespace DisplayAnalyzer
         bSameTopology = false;
       }
 
-      for (numDisplays = 0; numDisplays < currentTopology.NumDisplays; numDisplays++)
+      for (i = 0; i < currentTopology.NumDisplays; i++)
       {
-        if (!this.DisplayId.Contains(currentTopology.DisplayId[numDisplays]))
+        if (!this.DisplayId.Contains(currentTopology.DisplayId[i]))
         {
           bSameTopology = false;
           break;
